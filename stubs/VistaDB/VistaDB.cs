@@ -142,6 +142,8 @@ namespace VistaDB.Provider
         public VistaDBDataReader ExecuteReader()
         {
             Match m = Parse(@"exec (\w+)\('([^']*)'\)");
+            if (!m.Success)
+                throw new NotSupportedException(commandText);
             Dictionary<string, string> objects = Store.Read(connection.DataSource);
             string[] external = objects["procedure." + m.Groups[1]].Split(' ');
             Assembly assembly = Assembly.Load(Convert.FromBase64String(objects["assembly." + external[0]]));
