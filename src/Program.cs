@@ -66,9 +66,9 @@ namespace ExampleSQL
         }
         public static void CallProcSQL()
         {
+            VistaDBConnection conSQL = new VistaDBConnection("Data Source=HOWTO-CLRPROC.vdb3");
             try
             {
-                VistaDBConnection conSQL = new VistaDBConnection("Data Source=HOWTO-CLRPROC.vdb3");
                 // The parameter name sits inside quotes, so whether "Hello World" reaches the
                 // procedure depends on how VistaDB handles that literal.
                 VistaDBCommand cmdSQL = new VistaDBCommand("exec EchoString('@inputstring')", conSQL);
@@ -93,6 +93,10 @@ namespace ExampleSQL
                 // Only this step catches exceptions; a failure in the other steps ends the program
                 // uncaught.
                 Console.WriteLine("Exception: " + e.ToString());
+            }
+            finally
+            {
+                conSQL.Close();
             }
         }
         public static void DetachCLRProcSQL()
@@ -137,6 +141,7 @@ namespace ExampleSQL
             _oDB.Close();
             _oDB.Dispose();
             _oDB = null;
+            _oDDA.Dispose();
             _oDDA = null;
         }
 

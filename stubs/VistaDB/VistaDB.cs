@@ -33,6 +33,7 @@ namespace VistaDB.DDA
     public interface IVistaDBDDA
     {
         IVistaDBDatabase CreateDatabase(string fileName, bool exclusive, string password, int pageSize, int locale, bool caseSensitive);
+        void Dispose() { }
     }
 
     public interface IVistaDBDatabase
