@@ -124,8 +124,8 @@ namespace ExampleSQL
             IVistaDBDatabase _oDB = _oDDA.CreateDatabase(DatabaseName, false, null, 1, 0, false);
 
             IVistaDBTableSchema schema = _oDB.NewTable("test");
-            schema.AddColumn("col0", (VistaDBType)11);
-            schema.AddColumn("col1", (VistaDBType)3, 2000);
+            schema.AddColumn("col0", VistaDBType.BigInt);
+            schema.AddColumn("col1", VistaDBType.VarChar, 2000);
 
             IVistaDBTable table = _oDB.CreateTable(schema, false, false);
 
