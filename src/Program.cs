@@ -78,7 +78,7 @@ namespace ExampleSQL
                 VistaDBDataReader drSQL = cmdSQL.ExecuteReader();
                 if (drSQL.Read())
                 {
-                    Console.WriteLine("Returned from StoredProc: " + drSQL.GetString(0).ToString());
+                    Console.WriteLine("Returned from StoredProc: " + drSQL.GetString(0));
                 }
                 else
                 {
